@@ -112,7 +112,7 @@ namespace AnimationComponent
             }
             else
             {
-                state.AddLoadOnceCallback(tag, callback);
+                state.AddLoadOnceCallback(state.info.resID, callback);
             }
             return true;
         }
