@@ -585,8 +585,8 @@ namespace AnimationComponent
 
         /// <summary>
         /// Sets the shared _playCount and _clipWrap as well as the playable. Example: a looping 2 s
-        /// clip with count 3 gets a 6 s duration; an existing time below the duration restarts at
-        /// 0.
+        /// clip with count 3 gets a 6 s duration; an existing time is kept while it is below the
+        /// duration and restarts at 0 otherwise.
         /// </summary>
         protected void SetPlayableInfo(ref AnimationClipPlayable playable, AnimationClip clip, int count, bool isPlaying)
         {
@@ -603,7 +603,7 @@ namespace AnimationComponent
                 {
 
                     float length = count * clip.length;
-                    time = length <= time ? time : 0;
+                    time = time < length ? time : 0;
                     playable.SetDuration(length);
                 }
                 else
@@ -616,7 +616,7 @@ namespace AnimationComponent
             {
                 _clipWrap = WrapMode.Once;
                 float length = clip.length;
-                time = length <= time ? time : 0;
+                time = time < length ? time : 0;
 
                 playable.SetDuration(length);
                 playable.SetTime(time);
