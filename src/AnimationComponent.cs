@@ -38,6 +38,7 @@ namespace AnimationComponent
                 output.SetSourcePlayable(_realPlayable);
                 output.SetSourceInputPort(0);
                 _init = true;
+                _isDestroy = false;
             }
             return _init;
         }

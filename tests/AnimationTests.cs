@@ -255,6 +255,10 @@ public class AnimationTests {
         Assert.True(anim.IsValid());
         anim.Destroy();
         Assert.False(anim.IsValid());
+        Assert.Same(anim, AnimationHelper.Get(root));
+        Assert.True(anim.IsValid());
+        UnityEngine.Object.Destroy(root);
+        Assert.False(anim.IsValid());
 
         var other = new GameObject("other");
         other.AddComponent<Animator>();
