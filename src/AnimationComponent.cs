@@ -94,7 +94,7 @@ namespace AnimationComponent
         public bool IsValid() {
             // The Unity-overloaded null check makes this false once the object is destroyed, even
             // before the graph is destroyed.
-            if (this.gameObject != null) return _graph.IsValid();
+            if (this != null) return _graph.IsValid();
             return false;
         }
 
