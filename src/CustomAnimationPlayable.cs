@@ -471,6 +471,9 @@ namespace AnimationComponent
                             _pre = state.playable;
                             _graph.Connect(state.playable, 0, _mix, _prexIndex);
                             SetPlayableInfo(ref _pre, state.info.clip, -1, false);
+                            // The default's info replaced the shared count and wrap mode, so the
+                            // current clip's are set again.
+                            SetPlayableInfo(ref _current, info.info.clip, count, false);
                         }
                     }
 

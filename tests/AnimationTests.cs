@@ -151,11 +151,16 @@ public class AnimationTests {
         anim.Play("a");
         anim.SetDefault("idle");
         Assert.Equal("a", anim.GetCurrentTag());
-        anim.Play("a", 0.5f);
+        int finished = 0;
+        anim.Play("a", 0.5f, 2, () => finished++);
         Frames(2);
         Assert.Equal(("idle", 0.5), Shown());
         Frames(1);
         Assert.Equal("a", Shown().Item1);
+        Frames(7);
+        Assert.Equal(0, finished);
+        Frames(1);
+        Assert.Equal(1, finished);
     }
 
     [Fact]
