@@ -516,8 +516,11 @@ namespace AnimationComponent
                             SetPlayableInfo(ref _pre, state.info.clip, -1, false);
                         }
                     }
-                    _pre.SetDone(false);
-                    _mix.SetInputWeight(_pre, 1);
+                    if (_pre.IsValid())
+                    {
+                        _pre.SetDone(false);
+                        _mix.SetInputWeight(_pre, 1);
+                    }
                     _mix.SetInputWeight(_current, 0.0001f);
                 }
                 else
