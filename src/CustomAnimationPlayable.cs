@@ -80,7 +80,7 @@ namespace AnimationComponent
 
         public bool IsPause()
         {
-            return state == PlayState.Paused;
+            return _sourcePlayable.GetPlayState() == PlayState.Paused;
         }
 
         /// <summary>
