@@ -252,7 +252,6 @@ namespace AnimationComponent
         private Playable _sourcePlayable;
         private AnimationClipPlayable _pre;
         private AnimationClipPlayable _current;
-        private PlayState state = PlayState.Playing;
 
         protected string _defaultTag;
 
