@@ -173,15 +173,15 @@ namespace AnimationComponent {
             if (_graph.IsValid()) {
                 info.currentResID = info.resID;
                 var time = 0;
-                var isDone = false;
+                var isPlaying = false;
                 if (playable.IsValid()) {
                     if (current == info.clip) {
                         return true;
                     }
 
-                    // The name is inverted: this is true while the old playable was still running.
-                    // Because time is always 0, the new playable always starts from 0.
-                    isDone = !playable.IsDone();
+                    // True while the old playable was still running. Because time is always 0, the
+                    // new playable always starts from 0.
+                    isPlaying = !playable.IsDone();
                     // The old playable is destroyed before the new one is created, so there is
                     // only one clip playable per state.
                     playable.GetGraph().DestroyPlayable(playable);
@@ -195,7 +195,7 @@ namespace AnimationComponent {
                     playable.SetDuration(len);
                 }
 
-                time = isDone ? (time >= len ? 0 : time) : 0;
+                time = isPlaying ? (time >= len ? 0 : time) : 0;
                 playable.SetTime(time);
                 playable.SetSpeed(info.speed);
                 if (!playable.IsDone()) {
