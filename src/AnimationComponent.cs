@@ -52,8 +52,7 @@ namespace AnimationComponent
             get
             {
                 if (_realPlayable.IsValid() == false) {
-                    var out1 = _graph.GetOutput(0);
-                    _realPlayable = out1.GetSourcePlayable();
+                    _realPlayable = _graph.GetOutput(0).GetSourcePlayable();
                 }
                 return _realPlayable;
             }
