@@ -223,7 +223,7 @@ namespace AnimationComponent
         /// <summary>
         /// Always the slot opposite _currentIndex: 0 gives 1, 1 gives 0.
         /// </summary>
-        private int _prexIndex
+        private int _preIndex
         {
             get
             {
@@ -468,7 +468,7 @@ namespace AnimationComponent
                         if (state != null && state.IsLoaded())
                         {
                             _pre = state.playable;
-                            _graph.Connect(state.playable, 0, _mix, _prexIndex);
+                            _graph.Connect(state.playable, 0, _mix, _preIndex);
                             SetPlayableInfo(ref _pre, state.info.clip, -1, false);
                             // The default's info replaced the shared count and wrap mode, so the
                             // current clip's are set again.
@@ -511,7 +511,7 @@ namespace AnimationComponent
                         if (state != null && state.IsLoaded())
                         {
                             _pre = state.playable;
-                            _graph.Connect(state.playable, 0, _mix, _prexIndex);
+                            _graph.Connect(state.playable, 0, _mix, _preIndex);
                             SetPlayableInfo(ref _pre, state.info.clip, -1, false);
                         }
                     }
@@ -697,7 +697,7 @@ namespace AnimationComponent
                     }
                     else if (code == 2)
                     {
-                        Replace(ref playable, _prexIndex);
+                        Replace(ref playable, _preIndex);
                         SwitchCurrent();
                     }
                     else if (code == 3)
