@@ -19,8 +19,7 @@ namespace AnimationComponent {
         /// found.
         /// </summary>
         public static IAnimation Create(GameObject go) {
-            IAnimation ret = null;
-            ret = go.GetComponentInChildren<AnimationComponent>();
+            IAnimation ret = go.GetComponentInChildren<AnimationComponent>();
             if (ret == null) {
                 var animator = go.GetComponentInChildren<Animator>();
                 if (animator != null) {
